@@ -91,7 +91,7 @@ internal static class Program
         var map = Scene.Map;
         var player = Scene.Player.transform.position;
         System.Console.WriteLine("  player at " + player + (Scene.Player.m_interior ? ", indoors" : ""));
-        System.Console.WriteLine("  zoom: " + _plugin.Config["Zoom", "Zoom"].BoxedValue + "x; the game's small-map zoom now " + map.m_smallZoom.ToString("0.#####", Invariant));
+        System.Console.WriteLine("  zoom: " + ((float)_plugin.Config["Zoom", "Zoom"].BoxedValue).ToString("0.###", Invariant) + "x; the game's small-map zoom now " + map.m_smallZoom.ToString("0.#####", Invariant));
         foreach (var pin in map.m_pins) System.Console.WriteLine("  pin: " + pin.m_name + " at " + pin.m_pos + " (" + pin.m_type + ")");
 
         foreach (var image in new[] { map.m_mapImageSmall, map.m_mapImageLarge })

@@ -26,7 +26,6 @@ public static class Scene
         Player = Player.m_localPlayer = new GameObject("Player").AddComponent<Player>();
         Hud.instance = new GameObject("Hud").AddComponent<Hud>();
         Hud.instance.m_rootObject = new GameObject("HudRoot");
-        GameCamera.instance = null;
 
         Map = Minimap.instance = new GameObject("_GameMain").AddComponent<Minimap>();
         var small = new GameObject("small", typeof(RectTransform));

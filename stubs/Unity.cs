@@ -163,7 +163,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None, Return, Escape, Space, Tab, LeftBracket, RightBracket, LeftControl, RightControl, LeftShift, RightShift,
+        LeftBracket, RightBracket, LeftControl, RightControl,
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
     }
 
@@ -384,7 +384,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public float distance;
-        public Vector3 point;
     }
 
     public static class Physics
@@ -412,7 +411,7 @@ namespace UnityEngine
                     near = Math.Max(near, Math.Min(t1, t2));
                     far = Math.Min(far, Math.Max(t1, t2));
                 }
-                if (near <= far && near < hitInfo.distance) hitInfo = new RaycastHit { distance = near, point = origin + direction * near };
+                if (near <= far && near < hitInfo.distance) hitInfo = new RaycastHit { distance = near };
             }
             return hitInfo.distance <= maxDistance;
         }

@@ -103,6 +103,7 @@ namespace MapHeim.Tests
                 Assert.Equal(409600, big.GetByteArray(ZDOVars.s_data).Length);
                 Scene.Wait(1f);
                 Assert.Empty(big.GetByteArray(ZDOVars.s_data));
+                Assert.Equal(ZDOMan.GetSessionID(), big.GetOwner());
                 Assert.Equal(409599, small.GetByteArray(ZDOVars.s_data).Length);
                 Assert.Contains("[Info: MapHeim] Emptied 1 oversized cartographer's table(s).", ManualLogSource.Lines);
             }
