@@ -54,13 +54,17 @@ public static class Scene
     public static void Frame()
     {
         Time.time += FrameSeconds;
-        foreach (var behaviour in MonoBehaviour.Running.ToArray())
-            if (behaviour.enabled && behaviour.gameObject.activeSelf) behaviour.Send("Update");
+        SendToActive("Update");
         GUI.Drawn.Clear();
-        foreach (var behaviour in MonoBehaviour.Running.ToArray())
-            if (behaviour.enabled && behaviour.gameObject.activeSelf) behaviour.Send("OnGUI");
+        SendToActive("OnGUI");
         Input.Pressed.Clear();
         Input.mouseScrollDelta = Vector2.zero;
+    }
+
+    private static void SendToActive(string method)
+    {
+        foreach (var behaviour in MonoBehaviour.Running.ToArray())
+            if (behaviour.enabled && behaviour.gameObject.activeSelf) behaviour.Send(method);
     }
 
     // A key pressed in the next frame, which is played.
