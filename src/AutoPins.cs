@@ -18,6 +18,8 @@ namespace MapHeim
 
         // Deposit names by prefab hash; null when the prefab is not a deposit.
         private static readonly Dictionary<int, string> DepositNames = new Dictionary<int, string>();
+        // The OreKeywords value that DepositNames was filled under.
+        private static string _depositKeywords;
 
         /// <summary>
         /// Time.time before which Tick does nothing, so scans run at most every 2 seconds.
@@ -108,6 +110,12 @@ namespace MapHeim
             // Lowercased once per scan; empty entries from ",," or a trailing comma are skipped in
             // DepositName.
             string[] keywords = MapHeimPlugin.OreKeywords.Value.ToLowerInvariant().Split(',');
+            // Names cached under other keywords no longer hold.
+            if (_depositKeywords != MapHeimPlugin.OreKeywords.Value)
+            {
+                DepositNames.Clear();
+                _depositKeywords = MapHeimPlugin.OreKeywords.Value;
+            }
 
             // Every known ZDO is visited on each scan, so cost grows with the number of objects.
             foreach (ZDO zdo in ZDOMan.instance.m_objectsByID.Values)
@@ -126,7 +134,8 @@ namespace MapHeim
         // keyword count as deposits.
         private static string DepositName(int prefabHash, string[] keywords)
         {
-            // Non-deposits are cached as null too, so each prefab hash is resolved only once.
+            // Non-deposits are cached as null too, so each prefab hash is resolved only once per
+            // keyword setting.
             if (DepositNames.TryGetValue(prefabHash, out string known)) return known;
 
             string named = null;

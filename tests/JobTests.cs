@@ -195,6 +195,14 @@ namespace MapHeim.Tests
 
                 Assert.Equal(new[] { "Runestone Meadows", "Copper deposit" }, Scene.Map.m_pins.Select(p => p.m_name));
                 Assert.Contains("[TopLeft] Map: Copper deposit", Scene.Player.m_messages);
+
+                // Keywords changed in play: copper, already scanned, no longer counts; tin now does.
+                game.Set("AutoPins", "OreKeywords", "tin");
+                Scene.Rock("rock4_copper", 500f, 0f);
+                Scene.Rock("MineRock_Tin", 503f, 0f);
+                Scene.Player.transform.position = new Vector3(500f, 0f, 0f);
+                Scene.Wait(2.5f);
+                Assert.Equal(new[] { "Runestone Meadows", "Copper deposit", "Tin deposit" }, Scene.Map.m_pins.Select(p => p.m_name));
             }
         }
 
