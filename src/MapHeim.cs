@@ -1,8 +1,10 @@
+using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace MapHeim
 {
@@ -226,14 +228,14 @@ namespace MapHeim
     // the small map and the big one. The points are the player's recent positions.
     internal static class Trail
     {
-        private static readonly System.Collections.Generic.List<Point> Points = new System.Collections.Generic.List<Point>();
+        private static readonly List<Point> Points = new List<Point>();
         private static readonly Layer Small = new Layer();
         private static readonly Layer Large = new Layer();
         private const float SampleSeconds = 0.5f;
         private const float MinMove = 0.75f;
         private static float _nextSample;
-        private static readonly System.Collections.Generic.List<Vector2> Local = new System.Collections.Generic.List<Vector2>();
-        private static readonly System.Collections.Generic.List<float> Alpha = new System.Collections.Generic.List<float>();
+        private static readonly List<Vector2> Local = new List<Vector2>();
+        private static readonly List<float> Alpha = new List<float>();
 
         public static void Clear()
         {
@@ -344,7 +346,7 @@ namespace MapHeim
         // One set of segments, one parent the game's image owns; rebuilt when the parent changes.
         private class Layer
         {
-            public readonly System.Collections.Generic.List<UnityEngine.UI.Image> Segments = new System.Collections.Generic.List<UnityEngine.UI.Image>();
+            public readonly List<Image> Segments = new List<Image>();
             public RectTransform Parent;
             public RectTransform Holder;
 
@@ -373,7 +375,7 @@ namespace MapHeim
                     if (image != null && image.gameObject.activeSelf) image.gameObject.SetActive(false);
             }
 
-            public void Draw(System.Collections.Generic.List<Vector2> points, System.Collections.Generic.List<float> alphas, float width, Color color)
+            public void Draw(List<Vector2> points, List<float> alphas, float width, Color color)
             {
                 // n points make n − 1 segments. Zero or one point draws nothing.
                 var segments = Mathf.Max(0, points.Count - 1);
@@ -406,11 +408,11 @@ namespace MapHeim
                 }
             }
 
-            private UnityEngine.UI.Image MakeSegment()
+            private Image MakeSegment()
             {
-                var go = new GameObject("Segment", typeof(RectTransform), typeof(UnityEngine.UI.Image));
+                var go = new GameObject("Segment", typeof(RectTransform), typeof(Image));
                 go.transform.SetParent(Holder, false);
-                var image = go.GetComponent<UnityEngine.UI.Image>();
+                var image = go.GetComponent<Image>();
                 // The segments do not catch raycasts, so clicks still reach the map underneath.
                 image.raycastTarget = false;
                 return image;
