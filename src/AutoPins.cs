@@ -178,8 +178,7 @@ namespace MapHeim
 
             Player player = Player.m_localPlayer;
             if (player == null) return;
-            player.Message(MessageHud.MessageType.TopLeft, "Map: " + name,
-                           0, null);
+            player.Message(MessageHud.MessageType.TopLeft, "Map: " + name);
         }
     }
 
