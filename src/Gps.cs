@@ -158,7 +158,7 @@ namespace MapHeim
                     richText = true,
                 };
             }
-            _style.fontSize = Mathf.RoundToInt(WindowSeconds * scale);
+            _style.fontSize = Mathf.RoundToInt(20f * scale); // 20 at 1080p
 
             float height = Height * scale;
             // Starts a block of 460 scaled pixels so it sits roughly centred near the top.
